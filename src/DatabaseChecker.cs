@@ -15,7 +15,7 @@ namespace CheckOSAN
     internal class DatabaseChecker
     {
         private static string DbCheckLogName = "DbErrorReport.log";
-        private static string logFolderPath = @"C:\logs";
+        private static string logFolderPath = Environment.GetEnvironmentVariable("CHECKOSAN_LOG_FOLDER") ?? @"C:\logs";
         private bool _verbose;
 
         /// <summary>

@@ -14,11 +14,11 @@ namespace CheckOSAN
     internal class FilesystemChecker
     {
         /// <summary>
-        /// The same C:\logs folder is used for both checkers. Only the file name separates the
-        /// filesystem report from the database report.
+        /// The same report folder (CHECKOSAN_LOG_FOLDER, else C:\logs) is used for both checkers.
+        /// Only the file name separates the filesystem report from the database report.
         /// </summary>
         private static string fsCheckLogName = "FsErrorReport.log";
-        private static string logFolderPath = @"C:\logs";
+        private static string logFolderPath = Environment.GetEnvironmentVariable("CHECKOSAN_LOG_FOLDER") ?? @"C:\logs";
         private bool _verbose;
 
         /// <summary>
