@@ -27,8 +27,7 @@ namespace CheckOSAN
             string password = String.Empty;
             string domain = String.Empty;
 
-            // The loop stops before the last argument, which is kept as the host name. Any value
-            // option placed at the end therefore uses the host name as its value.
+            // The loop stops before the last argument, which is kept as the host name.
             for (int i = 0; i < args.Length - 1; i++)
             {
                 if (args[i].ToLower() == "-f")
@@ -57,9 +56,7 @@ namespace CheckOSAN
                 else if (args[i].ToLower() == "-l")
                 {
                     i++;
-                    // This check can never succeed, because i starts below args.Length - 1. A flag
-                    // given just before the host name takes the host name as its value.
-                    if (i == args.Length)
+                    if (i == args.Length - 1)
                     {
                         Console.WriteLine("Must specify log filename with -l argument.");
                         return 1;
@@ -67,13 +64,13 @@ namespace CheckOSAN
                     string logFileName = args[i];
                     Console.WriteLine($"Logging output to file '{logFileName}'");
                     // The writer is passed to Logger and closed through Logger.Instance.Shutdown
-                    // on both exit paths below.
+                    // on every exit path below.
                     Logger.Instance.OutputLogFile = File.CreateText(logFileName);
                 }
                 else if (args[i].ToLower() == "-u")
                 {
                     i++;
-                    if (i == args.Length)
+                    if (i == args.Length - 1)
                     {
                         Console.WriteLine("Must specify username.");
                         return 1;
@@ -83,7 +80,7 @@ namespace CheckOSAN
                 else if (args[i].ToLower() == "-p")
                 {
                     i++;
-                    if (i == args.Length)
+                    if (i == args.Length - 1)
                     {
                         Console.WriteLine("Must specify password.");
                         return 1;
@@ -93,7 +90,7 @@ namespace CheckOSAN
                 else if (args[i].ToLower() == "-dom")
                 {
                     i++;
-                    if (i == args.Length)
+                    if (i == args.Length - 1)
                     {
                         Console.WriteLine("Must specify domain.");
                         return 1;
@@ -133,6 +130,7 @@ namespace CheckOSAN
                     if (!System.IO.Directory.Exists(ClipManager.MediaRoot))
                     {
                         Console.WriteLine("*** Unable to access directory {0}", ClipManager.MediaRoot);
+                        Logger.Instance.Shutdown();
                         return 1;
                     }
 
@@ -155,6 +153,7 @@ namespace CheckOSAN
                 }
                 else
                 {
+                    Logger.Instance.Shutdown();
                     return 1; 
                 }
             }
