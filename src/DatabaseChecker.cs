@@ -153,8 +153,12 @@ namespace CheckOSAN
 
             // FileShare.ReadWrite lets the XML be read while the server still has it open for
             // writing.
-            var fileStream = File.Open(xmlFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            string fileText = new StreamReader(fileStream).ReadToEnd();
+            string fileText;
+            using (var fileStream = File.Open(xmlFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(fileStream))
+            {
+                fileText = reader.ReadToEnd();
+            }
 
             XmlDocument doc = new XmlDocument();
             // Invalid xml file
@@ -192,10 +196,16 @@ namespace CheckOSAN
             {
                 string fileName = null;
                 string movieId = null;
+                // A MediaFile or MediaSegment with no FileName attribute makes only this movie
+                // invalid.
+                if (node.Attributes["FileName"] == null)
+                {
+                    Print("*** Invalid XML file for movie '{0}'", movieDirPath);
+                    isValid = false;
+                    continue;
+                }
                 if (xmlIsNewStyle)
                 {
-                    // A MediaFile with no FileName attribute throws a NullReferenceException. That
-                    // aborts the whole check, not just this clip.
                     fileName = node.Attributes["FileName"].Value;
                     movieId = (node.Attributes["MasterId"] != null ? node.Attributes["MasterId"].Value : null);
                 }

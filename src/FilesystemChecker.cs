@@ -98,50 +98,54 @@ namespace CheckOSAN
 
             List<Clip> missingEntryForClips = new List<Clip>();
 
-            // Fetch all clips from the filesystem, match the ones without a corresponding
-            // database entry.
-            foreach (Clip clip in manager.ClipListFromFilesystem)
+            // The using block closes the valid-movies report, when there is one, even if the scan
+            // fails.
+            using (validMoviesReport)
             {
-                if (_verbose) Print("Checking for clip '{0}' in bin '{1}'", clip.ClipName, clip.BinName);
+                // Fetch all clips from the filesystem, match the ones without a corresponding
+                // database entry.
+                foreach (Clip clip in manager.ClipListFromFilesystem)
+                {
+                    if (_verbose) Print("Checking for clip '{0}' in bin '{1}'", clip.ClipName, clip.BinName);
 
-                // The match ignores case on both bin and clip name. IsClipInList rescans the whole
-                // database list for each clip, so the cost grows with files × entries.
-                if (!IsClipInList(clip.ClipName, clip.BinName, manager.ClipListFromDatabase))
-                {
-                    missingEntryForClips.Add(clip);
-                    Print("*** DB entry not found for {0}/{1}", clip.BinName, clip.ClipName);
-                }
-                else if (reportValidMovies)
-                {
-                    string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
-                    // Dividing by 1024 gives KB, and the value is printed with two decimals, for
-                    // example 1536 bytes becomes 1.50.
-                    float diskUsageKB = (float)CalculateDiskUsage(path) / (float)1024;
-                    validMoviesReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
+                    // The match ignores case on both bin and clip name. IsClipInList rescans the whole
+                    // database list for each clip, so the cost grows with files × entries.
+                    if (!IsClipInList(clip.ClipName, clip.BinName, manager.ClipListFromDatabase))
+                    {
+                        missingEntryForClips.Add(clip);
+                        Print("*** DB entry not found for {0}/{1}", clip.BinName, clip.ClipName);
+                    }
+                    else if (reportValidMovies)
+                    {
+                        string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
+                        // Dividing by 1024 gives KB, and the value is printed with two decimals, for
+                        // example 1536 bytes becomes 1.50.
+                        float diskUsageKB = (float)CalculateDiskUsage(path) / (float)1024;
+                        validMoviesReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
+                    }
                 }
             }
 
             s.Stop();
-            if (validMoviesReport != null)
-                validMoviesReport.Close();
             Print("{0} orphaned media directories found [elapsed time {1}ms]", missingEntryForClips.Count(), s.ElapsedMilliseconds);
 
             long orphanedMediaDiskUsageBytes = 0;
 
-            var errorReport = File.CreateText(LogFilePath);
-            // The header matches FSValidFiles.log. PerformDeletion skips this line and reads only
-            // the first column of the rest.
-            errorReport.WriteLine("FileName\tCreationDate\tLastWriteDate\tSizeInKBytes");
-
-            foreach (Clip clip in missingEntryForClips)
+            using (var errorReport = File.CreateText(LogFilePath))
             {
-                string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
-                long diskUsageBytes = CalculateDiskUsage(path);
-                orphanedMediaDiskUsageBytes += diskUsageBytes;
-                float diskUsageKB = (float)diskUsageBytes / (float)1024;
-                errorReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
+                // The header matches FSValidFiles.log. PerformDeletion skips this line and reads only
+                // the first column of the rest.
+                errorReport.WriteLine("FileName\tCreationDate\tLastWriteDate\tSizeInKBytes");
+
+                foreach (Clip clip in missingEntryForClips)
+                {
+                    string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
+                    long diskUsageBytes = CalculateDiskUsage(path);
+                    orphanedMediaDiskUsageBytes += diskUsageBytes;
+                    float diskUsageKB = (float)diskUsageBytes / (float)1024;
+                    errorReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
+                }
             }
-            errorReport.Close();
 
             Print("Results saved to {0}", LogFilePath);
             // 1048576 is 1024², so bytes become MB. For example, 3145728 bytes is 3.00 MB.

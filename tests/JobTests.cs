@@ -114,6 +114,9 @@ namespace CheckOSAN.Tests
             AddEntry("News", "NoFolder", "2");
             AddEntry("News", "NoXml", "3");
             AddFolder("News", "NoXml", null);
+            // More movie XMLs than Run's limit of open files: each must be closed after reading.
+            foreach (int i in Enumerable.Range(0, 100))
+                AddClip("Many", $"Clip{i}", $"m{i}");
 
             var run = Run("", "-d", "localhost");
             Assert.Equal(0, run.exit);
@@ -173,11 +176,13 @@ namespace CheckOSAN.Tests
             AddFolder("News", "NoMovie", Version7Xml("99/x.mxf"));
             AddEntry("News", "BadXml", "16");
             AddFolder("News", "BadXml", "<Asset>");
+            AddEntry("News", "NoFileName", "17");
+            AddFolder("News", "NoFileName", "<Asset><HiResFormat><MediaFile/></HiResFormat></Asset>");
 
             var run = Run("", "-d", "localhost");
             Assert.Contains("*** Movie '99' referenced by movie", run.output);
             Assert.Contains("*** Invalid XML file", run.output);
-            Assert.Equal(DbReportHeader + "News/NoEssence\t13\nNews/NoIndex\t14\nNews/NoMovie\t15\nNews/BadXml\t16\n",
+            Assert.Equal(DbReportHeader + "News/NoEssence\t13\nNews/NoIndex\t14\nNews/NoMovie\t15\nNews/BadXml\t16\nNews/NoFileName\t17\n",
                 Report("DbErrorReport.log"));
         }
 
@@ -280,7 +285,8 @@ namespace CheckOSAN.Tests
         private (int exit, string output) Run(string input, params string[] args)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CheckOSAN.exe");
-            var start = new ProcessStartInfo("mono", $"\"{exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\"")))
+            // prlimit lowers the soft limit of open files, as on a machine with a low default.
+            var start = new ProcessStartInfo("prlimit", $"--nofile=64: mono \"{exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
