@@ -202,10 +202,10 @@ namespace CheckOSAN
                         var subItems = item as object[];
                         var name = (string) subItems[0];
                         var id = (string) subItems[1];
-                        var volume = (string) subItems[2];
-                        var directoryPath = (string) subItems[3];
+                        var binName = (string) subItems[2];
+                        var binId = (string) subItems[3];
 
-                        result.Add(new Clip(name, volume, id, directoryPath));
+                        result.Add(new Clip(name, binName, id, binId));
                     }
 
                 } while (numFetched == getSize);
