@@ -305,7 +305,6 @@ namespace CheckOSAN
 
             // Skip the header line (forward to second line)
             string s = fileWithDirectoriesToDelete.ReadLine();
-            s = "";
 
             int found = 0;
             int deleted = 0;
@@ -332,10 +331,10 @@ namespace CheckOSAN
                     if (!nonInteractiveMode)
                     {
                         Console.Write("Proceed with deletion of {0} ({1}) (Y/N)? ", qualifiedClipName, id);
-                        ConsoleKeyInfo _keyInfo = Console.ReadKey();
+                        ConsoleKeyInfo keyInfo = Console.ReadKey();
                         Console.WriteLine();
 
-                        if (_keyInfo.Key == ConsoleKey.Y)
+                        if (keyInfo.Key == ConsoleKey.Y)
                         {
                             proceedWithDeletion = true;
                         }

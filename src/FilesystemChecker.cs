@@ -120,7 +120,7 @@ namespace CheckOSAN
                         string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
                         // Dividing by 1024 gives KB, and the value is printed with two decimals, for
                         // example 1536 bytes becomes 1.50.
-                        float diskUsageKB = (float)CalculateDiskUsage(path) / (float)1024;
+                        float diskUsageKB = (float)CalculateDiskUsage(path) / 1024;
                         validMoviesReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
                     }
                 }
@@ -142,7 +142,7 @@ namespace CheckOSAN
                     string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
                     long diskUsageBytes = CalculateDiskUsage(path);
                     orphanedMediaDiskUsageBytes += diskUsageBytes;
-                    float diskUsageKB = (float)diskUsageBytes / (float)1024;
+                    float diskUsageKB = (float)diskUsageBytes / 1024;
                     errorReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
                 }
             }
@@ -206,7 +206,6 @@ namespace CheckOSAN
 
             // Skip the header
             string s = fileWithDirectoriesToDelete.ReadLine();
-            s = "";
 
             int found = 0;
             int deleted = 0;
@@ -230,10 +229,10 @@ namespace CheckOSAN
                     if (!nonInteractiveMode)
                     {
                         Console.Write("Proceed with deletion of {0} (Y/N)? ", dir);
-                        ConsoleKeyInfo _keyInfo = Console.ReadKey();
+                        ConsoleKeyInfo keyInfo = Console.ReadKey();
                         Console.WriteLine();
 
-                        if (_keyInfo.Key == ConsoleKey.Y)
+                        if (keyInfo.Key == ConsoleKey.Y)
                         {
                             proceedWithDeletion = true;
                         }
