@@ -108,8 +108,8 @@ namespace CheckOSAN
                 {
                     if (_verbose) Print("Checking for clip '{0}' in bin '{1}'", clip.ClipName, clip.BinName);
 
-                    // The match ignores case on both bin and clip name. IsClipInList rescans the whole
-                    // database list for each clip, so the cost grows with files × entries.
+                    // The match ignores case on both bin and clip name. IsClipInList rescans the
+                    // whole database list for each clip, so the cost grows with files × entries.
                     if (!IsClipInList(clip.ClipName, clip.BinName, manager.ClipListFromDatabase))
                     {
                         missingEntryForClips.Add(clip);
@@ -118,8 +118,8 @@ namespace CheckOSAN
                     else if (reportValidMovies)
                     {
                         string path = $"{ClipManager.MediaRoot}\\{clip.BinName.Replace('/', '\\')}\\{clip.ClipName}.cmf";
-                        // Dividing by 1024 gives KB, and the value is printed with two decimals, for
-                        // example 1536 bytes becomes 1.50.
+                        // Dividing by 1024 gives KB, and the value is printed with two decimals,
+                        // for example 1536 bytes becomes 1.50.
                         float diskUsageKB = (float)CalculateDiskUsage(path) / 1024;
                         validMoviesReport.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t{Directory.GetLastWriteTime(path)}\t{diskUsageKB:f2}");
                     }
@@ -133,8 +133,8 @@ namespace CheckOSAN
 
             using (var errorReport = File.CreateText(LogFilePath))
             {
-                // The header matches FSValidFiles.log. PerformDeletion skips this line and reads only
-                // the first column of the rest.
+                // The header matches FSValidFiles.log. PerformDeletion skips this line and reads
+                // only the first column of the rest.
                 errorReport.WriteLine("FileName\tCreationDate\tLastWriteDate\tSizeInKBytes");
 
                 foreach (Clip clip in missingEntryForClips)
